@@ -9,6 +9,8 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 
+[assembly: MelonInfo(typeof(NearMissCrack.Mod), "Near Miss Crack", "1.0.0", null)]
+
 namespace NearMissCrack;
 
 public sealed class Mod : MelonMod
