@@ -11,18 +11,12 @@ using Tomlet.Models;
 namespace MelonLoader;
 
 [AttributeUsage(AttributeTargets.Assembly)]
-public sealed class MelonInfoAttribute : Attribute
+public sealed class MelonInfoAttribute(Type type, string name, string version, string author) : Attribute
 {
-    public MelonInfoAttribute(Type type, string name, string version, string author)
-    {
-        SystemType = type;
-        Name = name;
-        Version = version;
-    }
-
-    public Type SystemType { get; }
-    public string Name { get; }
-    public string Version { get; }
+    public Type SystemType => type;
+    public string Name => name;
+    public string Version => version;
+    public string Author => author;
 }
 
 public abstract class MelonMod

@@ -7,16 +7,9 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
 
-public struct Vector3
+public struct Vector3(float x, float y, float z)
 {
-    public float x, y, z;
-
-    public Vector3(float x, float y, float z)
-    {
-        this.x = x;
-        this.y = y;
-        this.z = z;
-    }
+    public float x = x, y = y, z = z;
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -36,17 +29,9 @@ public struct Vector2
     public static Vector2 one => new() { x = 1f, y = 1f };
 }
 
-public struct Color
+public struct Color(float r, float g, float b, float a)
 {
-    public float r, g, b, a;
-
-    public Color(float r, float g, float b, float a)
-    {
-        this.r = r;
-        this.g = g;
-        this.b = b;
-        this.a = a;
-    }
+    public float r = r, g = g, b = b, a = a;
 
     public static Color cyan => new(0f, 1f, 1f, 1f);
     public static Color white => new(1f, 1f, 1f, 1f);
@@ -277,29 +262,17 @@ public static class Physics
         return hitInfo.collider != null;
     }
 
-    /// <summary>
-    /// Slab test: how far along the ray it enters the box, or -1 where it misses the box or starts
-    /// inside it, which Unity does not count as a hit.
-    /// </summary>
+    // Slab test: how far along the ray it enters the box, or -1 where it misses the box or starts inside
+    // it, which Unity does not count as a hit. A direction of 0 on an axis divides to an infinity.
     private static float Enter(BoxCollider box, Vector3 origin, Vector3 direction)
     {
-        var centre = box.transform.position + box.center;
-        float[] from = { origin.x - centre.x, origin.y - centre.y, origin.z - centre.z };
-        float[] along = { direction.x, direction.y, direction.z };
-        float[] half = { box.size.x / 2f, box.size.y / 2f, box.size.z / 2f };
-        float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
-        for (var i = 0; i < 3; i++)
-        {
-            if (along[i] == 0f)
-            {
-                if (Math.Abs(from[i]) > half[i]) return -1f;
-                continue;
-            }
-            var near = (-half[i] - from[i]) / along[i];
-            var far = (half[i] - from[i]) / along[i];
-            enter = Math.Max(enter, Math.Min(near, far));
-            exit = Math.Min(exit, Math.Max(near, far));
-        }
+        var from = origin - box.transform.position - box.center;
+        var half = box.size / 2f;
+        (float near, float far) Slab(float o, float d, float h) =>
+            (MathF.Min((-h - o) / d, (h - o) / d), MathF.Max((-h - o) / d, (h - o) / d));
+        var (x, y, z) = (Slab(from.x, direction.x, half.x), Slab(from.y, direction.y, half.y), Slab(from.z, direction.z, half.z));
+        var enter = MathF.Max(x.near, MathF.Max(y.near, z.near));
+        var exit = MathF.Min(x.far, MathF.Min(y.far, z.far));
         return enter <= exit && enter >= 0f ? enter : -1f;
     }
 }
