@@ -300,7 +300,7 @@ public sealed class Mod : MelonMod
                 var round = Mathf.Sqrt(nx * nx + ny * ny) / 1.41421356f;
                 var square = Mathf.Max(Mathf.Abs(nx), Mathf.Abs(ny));
                 var edge = Mathf.Lerp(round, square, 0.55f);
-                var alpha = Mathf.SmoothStep(0.08f, 0.88f, edge);
+                var alpha = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.08f, 0.88f, edge));
                 // Black texture. The image colour's alpha sets the overall strength.
                 pixels[y * size + x] = new Color(0f, 0f, 0f, Mathf.Pow(alpha, 0.62f));
             }

@@ -47,6 +47,7 @@ public static class Mathf
     public static float Abs(float f) => MathF.Abs(f);
     public static float Pow(float f, float p) => MathF.Pow(f, p);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+    public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
     // Interpolates from from to to, easing in and out; t is clamped to 0..1.
     public static float SmoothStep(float from, float to, float t)

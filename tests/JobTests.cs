@@ -120,4 +120,11 @@ public class JobTests
             "wall Near 0 1.6 -0.4 2 2 0.1\nreplay Close 0 1.6 -0.8 0 0 1\n");
         Assert.Equal(2, Count(output, Crack));
     }
+
+    [Fact]
+    public void TheVignetteLeavesTheCentreClearAndDarkensTheSidesAndCorners()
+    {
+        var output = Run(Head + "press Test Vignette\nlook\n");
+        Assert.Contains("alpha 0.65; dark at centre 0.00, side 0.65, corner 0.65", output);
+    }
 }
