@@ -114,10 +114,10 @@ public class JobTests
     }
 
     [Fact]
-    public void OnlyWallsBeforeThePassPointBlockAndACloseReplayIsNeverBlocked()
+    public void WallsBeyondTheShotsPathToThePassPointDoNotBlock()
     {
         var output = Run(Head + "wall Behind 0 1.6 1 2 2 0.2\n" + FastShot +
-            "wall Near 0 1.6 -0.4 2 2 0.1\nreplay Close 0 1.6 -0.8 0 0 1\n");
+            "wall Near 0 1.6 -0.4 2 2 0.1\nreplay Rifle 0 1.6 -10 0 0 1\n");
         Assert.Equal(2, Count(output, Crack));
     }
 
