@@ -125,11 +125,11 @@ public sealed class Mod : MelonMod
         // The wall ray starts 0.25 m past the muzzle and stops radius metres short of the pass.
         // With alongShot 10 and radius 0.75 it covers 0.25 to 9.25 m. A close shot gives 0 and is
         // never blocked.
-        var distanceToPass = Mathf.Max(0f, alongShot - radius.Value - 0.25f);
-        if (checkWalls.Value && distanceToPass > 0f && Physics.Raycast(
+        var wallRayLength = Mathf.Max(0f, alongShot - radius.Value - 0.25f);
+        if (checkWalls.Value && wallRayLength > 0f && Physics.Raycast(
                 muzzle.position + forward * 0.25f,
                 forward,
-                distanceToPass,
+                wallRayLength,
                 Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore))
         {
