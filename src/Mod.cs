@@ -107,18 +107,18 @@ public sealed class Mod : MelonMod
         // Replay shots are counted even while the mod is off.
         if (!enabled.Value || volume.Value <= 0f) return;
         var gun = playbackGunField.GetValue(__instance) as Gun;
-        var player = BoneLib.Player.Head;
-        if (gun == null || gun.firePointTransform == null || player == null) return;
+        var head = BoneLib.Player.Head;
+        if (gun == null || gun.firePointTransform == null || head == null) return;
 
         var muzzle = gun.firePointTransform;
         var forward = muzzle.forward;
         // The forward vector has unit length, so this is metres along the barrel. Replays use an
         // endless ray rather than a travelled segment.
-        var alongShot = Vector3.Dot(player.position - muzzle.position, forward);
+        var alongShot = Vector3.Dot(head.position - muzzle.position, forward);
         if (alongShot <= 0f) return;
 
         var pass = muzzle.position + forward * alongShot;
-        var distance = Vector3.Distance(player.position, pass);
+        var distance = Vector3.Distance(head.position, pass);
         nearestPass = Mathf.Min(nearestPass, distance);
         if (distance > radius.Value) return;
 
@@ -170,8 +170,8 @@ public sealed class Mod : MelonMod
         {
             return;
         }
-        var player = BoneLib.Player.Head;
-        if (player == null) { noTracking++; return; }
+        var head = BoneLib.Player.Head;
+        if (head == null) { noTracking++; return; }
 
         var end = __instance.transform.position;
         var path = end - __state;
@@ -179,7 +179,7 @@ public sealed class Mod : MelonMod
         // A projectile that did not move would divide by zero below.
         if (pathSqr < 0.000001f) return;
 
-        var along = Vector3.Dot(player.position - __state, path);
+        var along = Vector3.Dot(head.position - __state, path);
         // The head is behind the start of this frame's path.
         if (along <= 0)
         {
@@ -192,7 +192,7 @@ public sealed class Mod : MelonMod
         // projectile still short of the head is clamped to the end point and tested again next
         // frame.
         var pass = __state + path * Mathf.Clamp01(along / pathSqr);
-        var distance = Vector3.Distance(player.position, pass);
+        var distance = Vector3.Distance(head.position, pass);
         nearestPass = Mathf.Min(nearestPass, distance);
         if (distance > radius.Value)
         {
